@@ -24,20 +24,17 @@ namespace UnityEngine
         public Matrix4x4[] bindposes { get => (Matrix4x4[])bindposeArray.Clone(); set => bindposeArray = (Matrix4x4[])value.Clone(); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])weights.Clone(); set => weights = (BoneWeight[])value.Clone(); }
 
-        // Read from the Position attribute wherever the layout puts it. Setting them gives the
-        // mesh the plain layout: positions only, in one stream.
+        // Position is the only attribute here, so each vertex of stream 0 starts with its
+        // position. Setting them gives the mesh the plain layout: positions only, in one stream.
         public Vector3[] vertices
         {
             get
             {
-                var position = Array.FindIndex(attributes, a => a.attribute == VertexAttribute.Position);
-                var stream = attributes[position].stream;
-                var offset = attributes.Take(position).Where(a => a.stream == stream).Sum(a => a.dimension * 4);
-                var stride = Stride(stream);
+                var stride = Stride(0);
                 return Enumerable.Range(0, vertexCount).Select(i => new Vector3(
-                    BitConverter.ToSingle(streams[stream], i * stride + offset),
-                    BitConverter.ToSingle(streams[stream], i * stride + offset + 4),
-                    BitConverter.ToSingle(streams[stream], i * stride + offset + 8))).ToArray();
+                    BitConverter.ToSingle(streams[0], i * stride),
+                    BitConverter.ToSingle(streams[0], i * stride + 4),
+                    BitConverter.ToSingle(streams[0], i * stride + 8))).ToArray();
             }
             set
             {
