@@ -225,24 +225,29 @@ namespace FateCoop.Capes
             var copy = ReadableCopy(source);
             var bindposes = copy.bindposes;
             var vertices = copy.vertices;
-            if (vertices.Length == 0) return null;
+            // A copy that gets no rig is destroyed, so it does not stay in memory.
+            if (vertices.Length == 0) { Destroy(copy); return null; }
 
             var spine = System.Array.FindIndex(currentBones, bone => bone != null
                 && bone.name.EndsWith("_Spine1", System.StringComparison.Ordinal));
-            if (spine < 0) return null;
+            if (spine < 0) { Destroy(copy); return null; }
 
-            Vector3 At(string suffix)
+            Vector3? At(string suffix)
             {
-                var bone = System.Array.FindIndex(currentBones, b =>
-                    b.name.EndsWith(suffix, System.StringComparison.Ordinal));
+                var bone = System.Array.FindIndex(currentBones, b => b != null
+                    && b.name.EndsWith(suffix, System.StringComparison.Ordinal));
                 // A bone's position in mesh space is its bindpose's inverse applied to the origin.
-                // If no bone ends in this suffix, the index is -1 and the lookup throws. The
-                // caller's catch then logs that failure.
+                // If no bone ends in this suffix, there is no position.
+                if (bone < 0) return null;
                 return bindposes[bone].inverse.MultiplyPoint3x4(Vector3.zero);
             }
 
-            // Depth down the mesh runs from the head towards the pelvis.
-            var up = (At("_Head") - At("_Pelvis")).normalized;
+            // Depth down the mesh runs from the head towards the pelvis. A mesh without either
+            // bone gets no rig.
+            var head = At("_Head");
+            var pelvis = At("_Pelvis");
+            if (head == null || pelvis == null) { Destroy(copy); return null; }
+            var up = (head.Value - pelvis.Value).normalized;
             // Height of each vertex along the pelvis-to-head axis. Depth is then 0 at the highest
             // vertex and 1 at the lowest.
             var heights = vertices.Select(vertex => Vector3.Dot(vertex, up)).ToArray();
@@ -250,7 +255,7 @@ namespace FateCoop.Capes
             var length = top - heights.Min();
             // A mesh that is flat along this axis, or one that gives NaN, has no length to spread
             // the links over, so it gets no rig.
-            if (!(length > 0f)) return null;
+            if (!(length > 0f)) { Destroy(copy); return null; }
 
             var depth = heights.Select(height => (top - height) / length).ToArray();
 

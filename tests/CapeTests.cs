@@ -264,10 +264,14 @@ namespace FateCoop.Capes.Tests
         public void Watcher_RigsACloakThatNoSetBackReportedAndLogsEachChangeOnce()
         {
             Load();
+            // A cape with an empty slot where its head bone was gets no rig, and the scan goes on.
+            var torn = Back(Spawn("Torn", "Item_TornCape", 3f));
+            torn.bones = new[] { torn.bones[0], torn.bones[1], null };
             var guard = Spawn("Guard", "Item_GreyCloak");
 
             Frames(4.2f);
 
+            Assert.Equal(1, Logged("no rig for mesh 'Item_TornCape'"));
             Assert.Equal(6, Back(guard).bones.Length);
             Assert.Equal(1, Logged("guard/back mesh=item_greycloak -> rigged bones=6 swing=new"));
             Assert.Equal(1, Logged("guard/back mesh=item_greycloak -> kept bones=6 swing=yes"));
@@ -321,8 +325,11 @@ namespace FateCoop.Capes.Tests
             Assert.NotNull(Watcher());
         }
 
+        private static Mesh copied;
+        private static void Copied(Mesh __result) => copied = __result;
+
         [Fact]
-        public void Failures_NoSpineIsWarnedOncePerMeshAndAThrowInThePostfixLetsSetBackGoOn()
+        public void Failures_NoSpineOrHeadIsWarnedOncePerMeshAndAThrowInThePostfixLetsSetBackGoOn()
         {
             Load();
             var body = Spawn("Hunchback", "Item_HunchCape");
@@ -335,12 +342,28 @@ namespace FateCoop.Capes.Tests
             Assert.Equal(3, back.bones.Length);
             Assert.Equal(1, Logged("no spine bone on 'Item_HunchCape'"));
 
-            // With no bone ending in _Head, rigging throws inside the postfix.
+            // With no bone ending in _Head there is no rig, and the copy read for it is dropped.
             bones[1].name = "Bip01_Spine1";
             bones[2].name = "Bip01_Neck";
-            body.SetBack("Item_HeadlessCape");
-            Assert.Equal("Item_HeadlessCape", back.sharedMesh.name);
-            Assert.Equal(1, Logged("cape rig failed for 'Item_HeadlessCape'"));
+            var breaker = new Harmony("tests.breaker");
+            breaker.Patch(AccessTools.Method(typeof(Plugin), "ReadableCopy"), postfix: new HarmonyMethod(typeof(CapeTests), nameof(Copied)));
+            try
+            {
+                body.SetBack("Item_HeadlessCape");
+                Assert.NotNull((object)copied);
+                Assert.True(copied == null);
+                Assert.Equal(1, Logged("no rig for mesh 'Item_HeadlessCape'"));
+
+                // A throw inside the postfix is logged, and the game's SetBack goes on.
+                breaker.Patch(AccessTools.Method(typeof(Plugin), "RigFor"), prefix: new HarmonyMethod(typeof(CapeTests), nameof(Throw)));
+                body.SetBack("Item_RedCape");
+            }
+            finally
+            {
+                breaker.UnpatchAll("tests.breaker");
+            }
+            Assert.Equal("Item_RedCape", back.sharedMesh.name);
+            Assert.Equal(1, Logged("cape rig failed for 'Item_RedCape'"));
         }
 
         [Fact]
