@@ -517,7 +517,8 @@ namespace FateCoop.Capes
                     return false;
                 }
                 spineBone = originalBones[spine];
-                source = renderer.sharedMesh;
+                // The game's mesh, also when the renderer shows a rigged copy of it.
+                source = rig.Original;
 
                 chain = new Transform[CapeLinks + 1];
                 for (var link = 0; link <= CapeLinks; link++)
