@@ -221,20 +221,19 @@ namespace FateCoop.Capes
         // what the renderer had.
         private static CapeRig RigCape(Mesh source, Transform[] bones)
         {
-            var currentBones = bones;
             var copy = ReadableCopy(source);
             var bindposes = copy.bindposes;
             var vertices = copy.vertices;
             // A copy that gets no rig is destroyed, so it does not stay in memory.
             if (vertices.Length == 0) { Destroy(copy); return null; }
 
-            var spine = System.Array.FindIndex(currentBones, bone => bone != null
+            var spine = System.Array.FindIndex(bones, bone => bone != null
                 && bone.name.EndsWith("_Spine1", System.StringComparison.Ordinal));
             if (spine < 0) { Destroy(copy); return null; }
 
             Vector3? At(string suffix)
             {
-                var bone = System.Array.FindIndex(currentBones, b => b != null
+                var bone = System.Array.FindIndex(bones, b => b != null
                     && b.name.EndsWith(suffix, System.StringComparison.Ordinal));
                 // A bone's position in mesh space is its bindpose's inverse applied to the origin.
                 // If no bone ends in this suffix, there is no position.
@@ -314,7 +313,7 @@ namespace FateCoop.Capes
             return new CapeRig
             {
                 Original = source, Mesh = copy,
-                SpineName = currentBones[spine].name,
+                SpineName = bones[spine].name,
                 Spine = spine, Joints = joints,
             };
         }
