@@ -458,7 +458,7 @@ namespace FateCoop.Capes
         // Starts the watcher, and again after every scene load should it be gone.
         private static void StartWatcher()
         {
-            SceneManager.sceneLoaded += new UnityEngine.Events.UnityAction<Scene, LoadSceneMode>((_, _) => EnsureWatcher());
+            SceneManager.sceneLoaded += (_, _) => EnsureWatcher();
             EnsureWatcher();
         }
 
